@@ -304,19 +304,21 @@ namespace PDF_Signer_Icon
                 if (this.signBackground)
                 {
                     System.Drawing.Image sback = PDF_Signer_Icon.Properties.Resources.sback;
-                    iTextSharp.text.Image img = iTextSharp.text.Image.GetInstance(sback, System.Drawing.Imaging.ImageFormat.Png);
+                    MemoryStream sbackPng = new MemoryStream();
+                    sback.Save(sbackPng, System.Drawing.Imaging.ImageFormat.Png);
+                    iTextSharp.text.Image img = iTextSharp.text.Image.GetInstance(sbackPng.ToArray());
                     sap.Image = img;
                 }
 
-                string line1 = "Digitálně podepsal " + PdfPKCS7.GetSubjectFields(chain[0]).GetField("CN");
+                string line1 = "Digitálně podepsal " + PdfPkcs7.GetSubjectFields(chain[0]).GetField("CN");
                 line1 = line1 + "\r\nDN: " + chain[0].SubjectDN.ToString();
                 line1 = line1 + "\r\nDatum: " + System.DateTime.UtcNow.ToString() + " UTC";
                 sap.Layer2Text = line1;
 
-                PdfSignature dic = new PdfSignature(PdfName.ADOBE_PPKMS, PdfName.ADBE_PKCS7_SHA1);
+                PdfSignature dic = new PdfSignature(PdfName.AdobePpkms, PdfName.AdbePkcs7Sha1);
 
                 dic.Date = new PdfDate(sap.SignDate);
-                dic.Name = PdfPKCS7.GetSubjectFields(chain[0]).GetField("CN");
+                dic.Name = PdfPkcs7.GetSubjectFields(chain[0]).GetField("CN");
                 if (sap.Reason != null)
                     dic.Reason = sap.Reason;
                 if (sap.Location != null)
@@ -327,8 +329,8 @@ namespace PDF_Signer_Icon
                 sap.CryptoDictionary = dic;
 
                 int csize = 4000;
-                Hashtable exc = new Hashtable();
-                exc[PdfName.CONTENTS] = csize * 2 + 2;
+                System.util.NullValueDictionary<PdfName, int> exc = new System.util.NullValueDictionary<PdfName, int>();
+                exc[PdfName.Contents] = csize * 2 + 2;
                 sap.PreClose(exc);
 
                 SHA1 sha1 = new SHA1CryptoServiceProvider();
@@ -348,7 +350,7 @@ namespace PDF_Signer_Icon
 
                 Array.Copy(secondsign, 0, outc, 0, secondsign.Length);
 
-                dic2.Put(PdfName.CONTENTS, new PdfString(outc).SetHexWriting(true));
+                dic2.Put(PdfName.Contents, new PdfString(outc).SetHexWriting(true));
                 sap.Close(dic2);
                 fout.Close();
                 return true;
@@ -378,9 +380,9 @@ namespace PDF_Signer_Icon
                 sap.Contact = contact;
                 sap.Acro6Layers = true;
                 sap.Render = PdfSignatureAppearance.SignatureRender.NameAndDescription;
-                PdfSignature dic = new PdfSignature(PdfName.ADOBE_PPKLITE, PdfName.ADBE_PKCS7_DETACHED);
+                PdfSignature dic = new PdfSignature(PdfName.AdobePpklite, PdfName.AdbePkcs7Detached);
                 dic.Date = new PdfDate(sap.SignDate);
-                dic.Name = PdfPKCS7.GetSubjectFields(chain[0]).GetField("CN");
+                dic.Name = PdfPkcs7.GetSubjectFields(chain[0]).GetField("CN");
                 if (sap.Reason != null)
                     dic.Reason = sap.Reason;
                 if (sap.Location != null)
@@ -389,8 +391,8 @@ namespace PDF_Signer_Icon
                     dic.Contact = sap.Contact;
                 sap.CryptoDictionary = dic;
                 int csize = 4000;
-                Hashtable exc = new Hashtable();
-                exc[PdfName.CONTENTS] = csize * 2 + 2;
+                System.util.NullValueDictionary<PdfName, int> exc = new System.util.NullValueDictionary<PdfName, int>();
+                exc[PdfName.Contents] = csize * 2 + 2;
                 sap.PreClose(exc);
                 Stream s = sap.RangeStream;
                 MemoryStream ss = new MemoryStream();
@@ -404,7 +406,7 @@ namespace PDF_Signer_Icon
                 byte[] outc = new byte[csize];
                 PdfDictionary dic2 = new PdfDictionary();
                 Array.Copy(secondsign, 0, outc, 0, secondsign.Length);
-                dic2.Put(PdfName.CONTENTS, new PdfString(outc).SetHexWriting(true));
+                dic2.Put(PdfName.Contents, new PdfString(outc).SetHexWriting(true));
                 sap.Close(dic2);
                 return true;
             }
@@ -458,18 +460,20 @@ namespace PDF_Signer_Icon
                 sap.Layer2Font = font;
 
                 System.Drawing.Image sback = PDF_Signer_Icon.Properties.Resources.sback;
-                iTextSharp.text.Image img = iTextSharp.text.Image.GetInstance(sback, System.Drawing.Imaging.ImageFormat.Png);
+                MemoryStream sbackPng = new MemoryStream();
+                sback.Save(sbackPng, System.Drawing.Imaging.ImageFormat.Png);
+                iTextSharp.text.Image img = iTextSharp.text.Image.GetInstance(sbackPng.ToArray());
                 sap.Image = img;
 
-                string line1 = "Digitálně podepsal " + PdfPKCS7.GetSubjectFields(chain[0]).GetField("CN");
+                string line1 = "Digitálně podepsal " + PdfPkcs7.GetSubjectFields(chain[0]).GetField("CN");
                 line1 = line1 + "\r\nDN: " + chain[0].SubjectDN.ToString();
                 line1 = line1 + "\r\nDatum: " + System.DateTime.UtcNow.ToString() + " UTC";
                 sap.Layer2Text = line1;
 
-                PdfSignature dic = new PdfSignature(PdfName.ADOBE_PPKMS, PdfName.ADBE_PKCS7_SHA1);
+                PdfSignature dic = new PdfSignature(PdfName.AdobePpkms, PdfName.AdbePkcs7Sha1);
 
                 dic.Date = new PdfDate(sap.SignDate);
-                dic.Name = PdfPKCS7.GetSubjectFields(chain[0]).GetField("CN");
+                dic.Name = PdfPkcs7.GetSubjectFields(chain[0]).GetField("CN");
                 if (sap.Reason != null)
                     dic.Reason = sap.Reason;
                 if (sap.Location != null)
@@ -480,8 +484,8 @@ namespace PDF_Signer_Icon
                 sap.CryptoDictionary = dic;
 
                 int csize = 4000;
-                Hashtable exc = new Hashtable();
-                exc[PdfName.CONTENTS] = csize * 2 + 2;
+                System.util.NullValueDictionary<PdfName, int> exc = new System.util.NullValueDictionary<PdfName, int>();
+                exc[PdfName.Contents] = csize * 2 + 2;
                 sap.PreClose(exc);
 
                 MemoryStream ms = this.ToMemoryStream(sap.RangeStream);
@@ -500,7 +504,7 @@ namespace PDF_Signer_Icon
 
                 Array.Copy(secondsign, 0, outc, 0, secondsign.Length);
 
-                dic2.Put(PdfName.CONTENTS, new PdfString(outc).SetHexWriting(true));
+                dic2.Put(PdfName.Contents, new PdfString(outc).SetHexWriting(true));
                 sap.Close(dic2);
                 fout.Close();
                 return true;
