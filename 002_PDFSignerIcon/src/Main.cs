@@ -836,7 +836,7 @@ namespace PDF_Signer_Icon
             {
                 tbStatus.Text = "Podepisuji: " + sInput;
                 this.Update();
-                Errorlog.Log("Podepisuji: " + sInput + " ;certifikátem: " + XCertificate.SubjectName + " ;Issuer: " + XCertificate.IssuerName);
+                Errorlog.Log("Podepisuji: " + sInput + " ;certifikátem: " + XCertificate.SubjectName.Name + " ;Issuer: " + XCertificate.IssuerName.Name);
 
                 if (!pdfsigner.SignPDF(sInput, chkBackup.Checked))
                 {
