@@ -58,6 +58,12 @@ namespace PDF_Signer_Icon.Tests
             store.Open(OpenFlags.ReadWrite);
             foreach (X509Certificate2 cert in added) store.Remove(cert);
             store.Close();
+            // certmgr keeps the private key in Mono's keypairs folder.
+            string modulus = Convert.ToBase64String(((Org.BouncyCastle.Crypto.Parameters.RsaKeyParameters)Keys.Public).Modulus.ToByteArrayUnsigned());
+            foreach (string file in Directory.GetFiles(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "keypairs")))
+            {
+                if (File.ReadAllText(file).Contains(modulus)) File.Delete(file);
+            }
             Registry.CurrentUser.DeleteSubKeyTree(SettingsKey, false);
             if (savedSettings.Count == 0) return;
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(SettingsKey))
@@ -211,11 +217,12 @@ namespace PDF_Signer_Icon.Tests
 
         /// <summary>
         /// Starts the program's window with args as Program.Main does; once it is shown and no dialog is open, act
-        /// runs on it and the window is closed, unless it closed itself.
+        /// runs on it and the window is closed, unless it closed itself. Returns the texts of the dialogs.
         /// </summary>
         public static List<string> RunMain(string[] args, Action<Main> act = null, string key = null)
         {
-            return RunUi(() =>
+            Exception failed = null;
+            List<string> messages = RunUi(() =>
             {
                 Main main = new Main(args);
                 bool shown = false, acted = false;
@@ -226,12 +233,15 @@ namespace PDF_Signer_Icon.Tests
                     if (!shown || acted || Application.OpenForms.Count > 1) return;
                     acted = true;
                     timer.Stop();
-                    if (act != null) act(main);
+                    try { if (act != null) act(main); }
+                    catch (Exception ex) { failed = ex; }
                     if (!main.IsDisposed) main.Close();
                 };
                 timer.Start();
                 Application.Run(main);
             }, key);
+            if (failed != null) throw new Exception("act failed", failed);
+            return messages;
         }
 
         public static T Control<T>(Form form, string name) where T : System.Windows.Forms.Control
