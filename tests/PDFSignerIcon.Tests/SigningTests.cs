@@ -110,14 +110,13 @@ namespace PDF_Signer_Icon.Tests
             string dir = TestEnvironment.NewFolder();
             string input = TestEnvironment.MakePdf(Path.Combine(dir, "vstup.pdf"), 1);
             string output = Path.Combine(dir, "vystup.pdf");
-            X509Certificate2 card = null;
             bool signed = false;
 
             TestEnvironment.RunUi(() =>
             {
                 X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
                 store.Open(OpenFlags.ReadOnly);
-                card = store.Certificates[TestEnvironment.IndexOf(env.Signer)];
+                X509Certificate2 card = store.Certificates[TestEnvironment.IndexOf(env.Signer)];
                 signed = new PDFSigner(card).SignPDFdetach(input, output, card, "Schváleno", "Praha", "");
             });
 

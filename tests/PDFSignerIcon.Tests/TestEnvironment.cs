@@ -225,13 +225,12 @@ namespace PDF_Signer_Icon.Tests
             List<string> messages = RunUi(() =>
             {
                 Main main = new Main(args);
-                bool shown = false, acted = false;
+                bool shown = false;
                 main.Shown += (s, e) => shown = true;
                 System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 150 };
                 timer.Tick += (s, e) =>
                 {
-                    if (!shown || acted || Application.OpenForms.Count > 1) return;
-                    acted = true;
+                    if (!shown || Application.OpenForms.Count > 1) return;
                     timer.Stop();
                     try { if (act != null) act(main); }
                     catch (Exception ex) { failed = ex; }
