@@ -315,7 +315,7 @@ namespace PDF_Signer_Icon
                 line1 = line1 + "\r\nDatum: " + System.DateTime.UtcNow.ToString() + " UTC";
                 sap.Layer2Text = line1;
 
-                PdfSignature dic = new PdfSignature(PdfName.AdobePpkms, PdfName.AdbePkcs7Sha1);
+                PdfSignature dic = new PdfSignature(PdfName.AdobePpkms, PdfName.AdbePkcs7Detached);
 
                 dic.Date = new PdfDate(sap.SignDate);
                 dic.Name = PdfPkcs7.GetSubjectFields(chain[0]).GetField("CN");
@@ -333,17 +333,16 @@ namespace PDF_Signer_Icon
                 exc[PdfName.Contents] = csize * 2 + 2;
                 sap.PreClose(exc);
 
-                SHA1 sha1 = new SHA1CryptoServiceProvider();
+                MemoryStream ss = new MemoryStream();
                 Stream s = sap.RangeStream;
                 int read = 0;
                 byte[] buff = new byte[8192];
                 while ((read = s.Read(buff, 0, 8192)) > 0)
                 {
-                    sha1.TransformBlock(buff, 0, read, buff, 0);
+                    ss.Write(buff, 0, read);
                 }
-                sha1.TransformFinalBlock(buff, 0, 0);
 
-                byte[] secondsign = SignMsg(sha1.Hash, card, false);
+                byte[] secondsign = SignMsg(ss.ToArray(), card, true);
 
                 byte[] outc = new byte[csize];
                 PdfDictionary dic2 = new PdfDictionary();
@@ -423,6 +422,7 @@ namespace PDF_Signer_Icon
             ContentInfo contentInfo = new ContentInfo(msg);
             SignedCms signedCms = new SignedCms(contentInfo, detached);
             CmsSigner cmsSigner = new CmsSigner(signerCert);
+            cmsSigner.DigestAlgorithm = new Oid("2.16.840.1.101.3.4.2.1");
             signedCms.ComputeSignature(cmsSigner, false);
             return signedCms.Encode();
         }

@@ -26,7 +26,9 @@ namespace PDF_Signer_Icon.Tests
 
             TestEnvironment.RunMain(new[] { pdf });
 
-            TestEnvironment.AssertSigned(new PdfReader(pdf));
+            PdfReader reader = new PdfReader(pdf);
+            string name = TestEnvironment.AssertSigned(reader);
+            Assert.Equal(PdfName.AdbePkcs7Detached, reader.AcroFields.GetSignatureDictionary(name).Get(PdfName.Subfilter));
             Assert.Equal(original, File.ReadAllBytes(pdf + ".bak"));
         }
 

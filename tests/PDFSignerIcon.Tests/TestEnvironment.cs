@@ -157,13 +157,15 @@ namespace PDF_Signer_Icon.Tests
             return path;
         }
 
-        /// <summary>Checks the file carries one signature that covers it whole and verifies; returns its field name.</summary>
+        /// <summary>Checks the file carries one SHA-256 signature that covers it whole and verifies; returns its field name.</summary>
         public static string AssertSigned(PdfReader reader)
         {
             AcroFields fields = reader.AcroFields;
             string name = Assert.Single(fields.GetSignatureNames());
             Assert.True(fields.SignatureCoversWholeDocument(name));
-            Assert.True(fields.VerifySignature(name).Verify());
+            PdfPkcs7 signature = fields.VerifySignature(name);
+            Assert.True(signature.Verify());
+            Assert.Equal("SHA256", signature.GetHashAlgorithm());
             return name;
         }
 
