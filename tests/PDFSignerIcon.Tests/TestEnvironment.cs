@@ -76,7 +76,13 @@ namespace PDF_Signer_Icon.Tests
         {
             RsaKeyPairGenerator generator = new RsaKeyPairGenerator();
             generator.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
-            return generator.GenerateKeyPair();
+            AsymmetricCipherKeyPair keys;
+            Org.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters key;
+            // Mono's key store cannot sign with a key whose private exponent or CRT values have fewer bytes than a
+            // full-length one (the modulus, or half of it), so such keys are drawn again.
+            do key = (Org.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters)(keys = generator.GenerateKeyPair()).Private;
+            while (key.Exponent.BitLength <= 2040 || key.DP.BitLength <= 1016 || key.DQ.BitLength <= 1016 || key.QInv.BitLength <= 1016);
+            return keys;
         }
 
         /// <summary>
