@@ -831,7 +831,7 @@ namespace PDF_Signer_Icon
 
             // The extension alone decides between file and folder, compared case-insensitively. A
             // path without ".pdf" must be an existing directory or it is rejected.
-            string svar = sInput.Substring(sInput.Length - 4, 4);
+            string svar = sInput.Substring(Math.Max(sInput.Length - 4, 0));
             if (svar.ToLower() == ".pdf")
             {
                 tbStatus.Text = "Podepisuji: " + sInput;

@@ -86,6 +86,14 @@ namespace PDF_Signer_Icon.Tests
             Assert.Equal("text", File.ReadAllText(Path.Combine(dir, "poznamka.txt")));
             Assert.False(File.Exists(Path.Combine(dir, "poznamka.txt.bak")));
             Assert.Contains(messages, m => m.StartsWith("Error A: "));
+
+            // A folder given by a path shorter than four characters.
+            string inShort = TestEnvironment.MakePdf(Path.Combine(Directory.CreateDirectory(Path.Combine(dir, "d")).FullName, "c.pdf"), 1);
+            string cwd = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = dir;
+            try { TestEnvironment.RunMain(new[] { "d" }); }
+            finally { Environment.CurrentDirectory = cwd; }
+            TestEnvironment.AssertSigned(new PdfReader(inShort));
         }
 
         [Fact]

@@ -194,7 +194,12 @@ namespace PDF_Signer_Icon.Tests
                 timer.Tick += (s, e) => AnswerDialogs(messages, key);
                 timer.Start();
                 try { body(); }
-                catch (Exception ex) { error = ex; }
+                catch (Exception ex)
+                {
+                    error = ex;
+                    // A window left open by the failure would hold up the tests that follow.
+                    foreach (Form form in Application.OpenForms.Cast<Form>().ToList()) form.Dispose();
+                }
                 timer.Stop();
             });
             thread.SetApartmentState(ApartmentState.STA);
