@@ -47,6 +47,7 @@ namespace PDF_Signer_Icon
             this.signposX = Int32.Parse(renberaSubkey.GetValue("SignposX").ToString());
             this.signposY = Int32.Parse(renberaSubkey.GetValue("SignposY").ToString());
             this.signBackground = Boolean.Parse(renberaSubkey.GetValue("SignBackground").ToString());
+            renberaSubkey.Close();
 
             Assembly thisApp = Assembly.GetExecutingAssembly();
             this.version = thisApp.GetName().Version.ToString();
@@ -68,7 +69,7 @@ namespace PDF_Signer_Icon
                 this.createbackup = true;
                 this.visiblesign = false;
                 this.signfirstpage = true;
-                Registry.CurrentUser.CreateSubKey("SOFTWARE\\Renbera PDF Signer Icon");
+                Registry.CurrentUser.CreateSubKey("SOFTWARE\\Renbera PDF Signer Icon").Close();
                 this.SaveConfig();
             }
             else
@@ -132,6 +133,7 @@ namespace PDF_Signer_Icon
                 {
                     renberaSubkey.SetValue("SignBackground", "False");
                 }
+                renberaSubkey.Close();
             }
         }
 
@@ -150,6 +152,7 @@ namespace PDF_Signer_Icon
             renberaSubkey.SetValue("SignposX", this.signposX.ToString());
             renberaSubkey.SetValue("SignposY", this.signposY.ToString());
             renberaSubkey.SetValue("SignBackground", this.signBackground.ToString());
+            renberaSubkey.Close();
         }
 
         private void appShortcutToDesktop(string linkName)

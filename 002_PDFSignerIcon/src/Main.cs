@@ -580,6 +580,7 @@ namespace PDF_Signer_Icon
 
                 XCertificate = new X509Certificate2();
                 XCertificate = (X509Certificate2)collection[conf.certID];
+                store.Close();
 
                 return true;
             }
@@ -741,6 +742,7 @@ namespace PDF_Signer_Icon
                 string subjectName = ProcessSubjectName(cert.SubjectName.Name) + ProcessIssuerName(cert.IssuerName.Name);
                 listCertificates.Items.Add(subjectName);
             }
+            store.Close();
 
             // Setting the index raises SelectedIndexChanged, which reloads the certificate and
             // refreshes the form.

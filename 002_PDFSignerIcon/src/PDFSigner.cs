@@ -39,6 +39,7 @@ namespace PDF_Signer_Icon
             X509Certificate2Collection cAll = store.Certificates;
             XCertificate = new X509Certificate2();
             XCertificate = cAll[IDcert];
+            store.Close();
             this.Reason = inReason;
             this.Location = inLocation;
             this.Contact = inContact;
@@ -261,6 +262,7 @@ namespace PDF_Signer_Icon
             {
                 rslt = false;
             }
+            pdfreader.Close();
             return rslt;
         }
 
@@ -271,12 +273,14 @@ namespace PDF_Signer_Icon
 
         public bool SignPDF(string input, string output, X509Certificate2 card, string reason, string location, string contact, bool visible)
         {   
+            PdfReader pdfreader = null;
+            FileStream fout = null;
             try
             {
                 X509CertificateParser cp = new X509CertificateParser();
                 Org.BouncyCastle.X509.X509Certificate[] chain = new Org.BouncyCastle.X509.X509Certificate[] { cp.ReadCertificate(card.RawData) };
-                PdfReader pdfreader = new PdfReader(input);
-                FileStream fout = new FileStream(output, FileMode.Create);
+                pdfreader = new PdfReader(input);
+                fout = new FileStream(output, FileMode.Create);
                 PdfStamper stamper = PdfStamper.CreateSignature(pdfreader, fout, '\0', null, true);
                 PdfSignatureAppearance sap = stamper.SignatureAppearance;
                 
@@ -360,16 +364,23 @@ namespace PDF_Signer_Icon
                 MessageBox.Show("Error SignPDF2: " + err.Message);
                 return false;
             }
+            finally
+            {
+                if (fout != null) fout.Close();
+                if (pdfreader != null) pdfreader.Close();
+            }
         }
 
         public bool SignPDFdetach(string input, string output, X509Certificate2 card, string reason, string location, string contact)
         {
+            PdfReader pdfreader = null;
+            FileStream fout = null;
             try
             {
                 X509CertificateParser cp = new X509CertificateParser();
                 Org.BouncyCastle.X509.X509Certificate[] chain = new Org.BouncyCastle.X509.X509Certificate[] { cp.ReadCertificate(card.RawData) };
-                PdfReader pdfreader = new PdfReader(input);
-                FileStream fout = new FileStream(output, FileMode.Create);
+                pdfreader = new PdfReader(input);
+                fout = new FileStream(output, FileMode.Create);
                 PdfStamper stamper = PdfStamper.CreateSignature(pdfreader, fout, '\0', null, true);
                 PdfSignatureAppearance sap = stamper.SignatureAppearance;
                 sap.SignDate = DateTime.Now;
@@ -415,6 +426,11 @@ namespace PDF_Signer_Icon
                 MessageBox.Show("Error SignPDF2: " + err.Message);
                 return false;
             }
+            finally
+            {
+                if (fout != null) fout.Close();
+                if (pdfreader != null) pdfreader.Close();
+            }
         }
 
         public static byte[] SignMsg(byte[] msg, X509Certificate2 signerCert, bool detached)
@@ -429,12 +445,14 @@ namespace PDF_Signer_Icon
 
         public bool SignPDFxxxx(string input, string output, X509Certificate2 card, string reason, string location, string contact, bool visible)
         {
+            PdfReader pdfreader = null;
+            FileStream fout = null;
             try
             {
                 X509CertificateParser cp = new X509CertificateParser();
                 Org.BouncyCastle.X509.X509Certificate[] chain = new Org.BouncyCastle.X509.X509Certificate[] { cp.ReadCertificate(card.RawData) };
-                PdfReader pdfreader = new PdfReader(input);
-                FileStream fout = new FileStream(output, FileMode.Create);
+                pdfreader = new PdfReader(input);
+                fout = new FileStream(output, FileMode.Create);
                 PdfStamper stamper = PdfStamper.CreateSignature(pdfreader, fout, '\0', null, true);
                 PdfSignatureAppearance sap = stamper.SignatureAppearance;
                 
@@ -514,6 +532,11 @@ namespace PDF_Signer_Icon
                 this.ErrMessage = err.Message;
                 MessageBox.Show("Error SignPDF2 (exp): " + err.Message);
                 return false;
+            }
+            finally
+            {
+                if (fout != null) fout.Close();
+                if (pdfreader != null) pdfreader.Close();
             }
         }
 
