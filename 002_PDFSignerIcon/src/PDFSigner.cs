@@ -164,7 +164,13 @@ namespace PDF_Signer_Icon
                 if (!fi.Exists)
                 {
                     PDFfile.MoveTo(backupPDFpath);
-                    return this.SignPDF(backupPDFpath, realPDFpath);
+                    if (this.SignPDF(backupPDFpath, realPDFpath))
+                    {
+                        return true;
+                    }
+                    File.Delete(realPDFpath);
+                    File.Move(backupPDFpath, realPDFpath);
+                    return false;
                 }
                 return true;
             }
@@ -239,6 +245,8 @@ namespace PDF_Signer_Icon
                 }
                 else
                 {
+                    File.Delete(realPDFpath);
+                    File.Move(backupPDFpath, realPDFpath);
                     return false;
                 }
             }
