@@ -496,7 +496,7 @@ namespace PDF_Signer_Icon
                 line1 = line1 + "\r\nDatum: " + System.DateTime.UtcNow.ToString() + " UTC";
                 sap.Layer2Text = line1;
 
-                PdfSignature dic = new PdfSignature(PdfName.AdobePpkms, PdfName.AdbePkcs7Sha1);
+                PdfSignature dic = new PdfSignature(PdfName.AdobePpkms, PdfName.AdbePkcs7Detached);
 
                 dic.Date = new PdfDate(sap.SignDate);
                 dic.Name = PdfPkcs7.GetSubjectFields(chain[0]).GetField("CN");
@@ -515,14 +515,9 @@ namespace PDF_Signer_Icon
                 sap.PreClose(exc);
 
                 MemoryStream ms = this.ToMemoryStream(sap.RangeStream);
-                byte[] msb = ms.GetBuffer();
+                byte[] msb = ms.ToArray();
 
-                CspParameters cspParam = new CspParameters(PROV_RSA_AES);
-                RSACryptoServiceProvider rsaCsp = new RSACryptoServiceProvider(cspParam);
-
-                rsaCsp = card.PrivateKey as RSACryptoServiceProvider;
-
-                byte[] secondsign = rsaCsp.SignData(msb, "SHA256"); 
+                byte[] secondsign = SignMsg(msb, card, true);
                 
 
                 byte[] outc = new byte[csize];
