@@ -345,16 +345,7 @@ namespace PDF_Signer_Icon
                 exc[PdfName.Contents] = csize * 2 + 2;
                 sap.PreClose(exc);
 
-                MemoryStream ss = new MemoryStream();
-                Stream s = sap.RangeStream;
-                int read = 0;
-                byte[] buff = new byte[8192];
-                while ((read = s.Read(buff, 0, 8192)) > 0)
-                {
-                    ss.Write(buff, 0, read);
-                }
-
-                byte[] secondsign = SignMsg(ss.ToArray(), card, true);
+                byte[] secondsign = SignMsg(this.ToMemoryStream(sap.RangeStream).ToArray(), card, true);
 
                 byte[] outc = new byte[csize];
                 PdfDictionary dic2 = new PdfDictionary();
