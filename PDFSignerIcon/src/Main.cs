@@ -833,8 +833,8 @@ namespace PDF_Signer_Icon
 
             // The extension alone decides between file and folder, compared case-insensitively. A
             // path without ".pdf" must be an existing directory or it is rejected.
-            string svar = sInput.Substring(Math.Max(sInput.Length - 4, 0));
-            if (svar.ToLower() == ".pdf")
+            string sExtension = sInput.Substring(Math.Max(sInput.Length - 4, 0));
+            if (sExtension.ToLower() == ".pdf")
             {
                 tbStatus.Text = "Podepisuji: " + sInput;
                 this.Update();
@@ -952,10 +952,10 @@ namespace PDF_Signer_Icon
         /// <summary>
         /// Returns only the issuer's CN, which is appended after the subject part.
         /// </summary>
-        private string ProcessIssuerName(string IssurName)
+        private string ProcessIssuerName(string IssuerName)
         {
             string cn = "";
-            List<string> sn = IssurName.Split(',').ToList();
+            List<string> sn = IssuerName.Split(',').ToList();
             foreach (string item in sn)
             {
                 string aux = item.Trim(' ');

@@ -100,7 +100,7 @@ namespace PDF_Signer_Icon
             }
             else
             {
-                return this.SingPDFnobak(input);
+                return this.SignPDFnobak(input);
             }
 
         }
@@ -113,7 +113,7 @@ namespace PDF_Signer_Icon
             }
             else
             {
-                return this.SingPDFnobak(PDFfile);
+                return this.SignPDFnobak(PDFfile);
             }
 
         }
@@ -189,7 +189,7 @@ namespace PDF_Signer_Icon
             FileInfo[] infiles = indir.GetFiles("*.pdf");
             foreach (FileInfo pdf in infiles)
             {   
-                this.SingPDFnobak(pdf);
+                this.SignPDFnobak(pdf);
             }
         }
 
@@ -202,7 +202,7 @@ namespace PDF_Signer_Icon
             {
                 tb.Text = "Signing: " + pdf.Name;
                 tb.Update();
-                if (!this.SingPDFnobak(pdf))
+                if (!this.SignPDFnobak(pdf))
                 {
                     allSigned = false;
                 }
@@ -213,13 +213,13 @@ namespace PDF_Signer_Icon
             return allSigned;
         }
 
-        public bool SingPDFnobak(string input)
+        public bool SignPDFnobak(string input)
         {
             FileInfo PDFfile = new FileInfo(input);
-            return SingPDFnobak(PDFfile);
+            return SignPDFnobak(PDFfile);
         }
 
-        public bool SingPDFnobak(FileInfo PDFfile)
+        public bool SignPDFnobak(FileInfo PDFfile)
         {
 
             try
