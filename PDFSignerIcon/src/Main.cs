@@ -561,7 +561,7 @@ namespace PDF_Signer_Icon
                 XCertificate = null;
                 X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
                 store.Open(OpenFlags.ReadOnly);
-                X509Certificate2Collection collection = (X509Certificate2Collection)store.Certificates;
+                X509Certificate2Collection collection = store.Certificates;
 
                 if (collection.Count == 0)
                 {
@@ -579,7 +579,7 @@ namespace PDF_Signer_Icon
                 }
 
                 XCertificate = new X509Certificate2();
-                XCertificate = (X509Certificate2)collection[conf.certID];
+                XCertificate = collection[conf.certID];
                 store.Close();
 
                 return true;
@@ -735,7 +735,7 @@ namespace PDF_Signer_Icon
 
             X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             store.Open(OpenFlags.ReadOnly);
-            X509Certificate2Collection collection = (X509Certificate2Collection)store.Certificates;
+            X509Certificate2Collection collection = store.Certificates;
 
             foreach (X509Certificate2 cert in collection)
             {

@@ -37,7 +37,6 @@ namespace PDF_Signer_Icon
             X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             store.Open(OpenFlags.ReadOnly);
             X509Certificate2Collection cAll = store.Certificates;
-            XCertificate = new X509Certificate2();
             XCertificate = cAll[IDcert];
             store.Close();
             this.Reason = inReason;
@@ -407,7 +406,7 @@ namespace PDF_Signer_Icon
                 MemoryStream ss = new MemoryStream();
                 int read = 0;
                 byte[] buff = new byte[8192];
-                while ((read = s.Read(buff, 0, 8192)) > 0)
+                while ((read = s.Read(buff, 0, buff.Length)) > 0)
                 {
                     ss.Write(buff, 0, read);
                 }
@@ -505,10 +504,7 @@ namespace PDF_Signer_Icon
                 exc[PdfName.Contents] = csize * 2 + 2;
                 sap.PreClose(exc);
 
-                MemoryStream ms = this.ToMemoryStream(sap.RangeStream);
-                byte[] msb = ms.ToArray();
-
-                byte[] secondsign = SignMsg(msb, card, true);
+                byte[] secondsign = SignMsg(this.ToMemoryStream(sap.RangeStream).ToArray(), card, true);
                 
 
                 byte[] outc = new byte[csize];
