@@ -16,8 +16,6 @@ namespace PDF_Signer_Icon
 {
     public class PDFSigner
     {
-        private const int PROV_RSA_AES = 24;
-
         X509Certificate2 XCertificate;
 
         private string Reason;
