@@ -556,10 +556,10 @@ namespace PDF_Signer_Icon
             // The certificate is picked by its position in the personal store's enumeration.
             // Configurator fills the list in that same order, so the list index and certID stay
             // aligned.
+            X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             try
             {
                 XCertificate = null;
-                X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
                 store.Open(OpenFlags.ReadOnly);
                 X509Certificate2Collection collection = store.Certificates;
 
@@ -580,7 +580,6 @@ namespace PDF_Signer_Icon
 
                 XCertificate = new X509Certificate2();
                 XCertificate = collection[conf.certID];
-                store.Close();
 
                 return true;
             }
@@ -589,6 +588,10 @@ namespace PDF_Signer_Icon
                 MessageBox.Show("Problém s nahrátím certifikátu: " + exc.Message, "PDF Signer Icon", MessageBoxButtons.OK);
                 Errorlog.Log("Problém s nahrátím certifikátu: " + exc.Message);
                 return false;
+            }
+            finally
+            {
+                store.Close();
             }
         }
 
